@@ -429,14 +429,15 @@ namespace dllWorkPort
                                 DisConnect(this, isConnect);
                             }
                         }
-                        isNextCommand = false;
-                        // With an empty queue, the instrument is pinged, then the loop waits
-                        // timeTextPocket: 1000 ms after a reply, 100 ms after a miss.
+                        // With an empty queue, the instrument is pinged and its reply awaited, then the
+                        // loop waits timeTextPocket: 1000 ms after a reply, 100 ms after a miss. With
+                        // the watch off no reply is awaited, so silence is not counted as a miss.
                         if (isTestPocket)
                         {
+                            isNextCommand = false;
                             CheckConnectPribor();//Проверка на связь 
-                            Thread.Sleep(timeTextPocket);                    
                         }
+                        Thread.Sleep(timeTextPocket);                    
                     }
                 }
             }
