@@ -528,8 +528,9 @@ namespace dllWorkPort
             Array.Copy(bufferPock, 0, tempBufferPock, 0, tempBufferPock.Length);
 
             // A packet that starts with length 5 and command 0x23 throws away any bytes left in
-            // the buffer, so the data starts again from it.
-            if (pock[0] == 0x05 && pock[2] == 0x23)
+            // the buffer, so the data starts again from it. A read shorter than three bytes, and
+            // the empty array with which BildPocket asks for the next packet, are appended.
+            if (pock.Length > 2 && pock[0] == 0x05 && pock[2] == 0x23)
             {
                 bufferPock = new byte[pock.Length];
                 Array.Copy(pock, 0, bufferPock, 0, pock.Length);
@@ -541,8 +542,7 @@ namespace dllWorkPort
                 Array.Copy(pock, 0, bufferPock, sizeArrBuf, pock.Length);
             }
             // The buffer is searched for the first offset that holds a whole packet with a valid
-            // checksum. The packet is then removed from the front of the buffer by its length, and
-            // any bytes in front of it stay there.
+            // checksum. The packet and any bytes in front of it are then removed from the buffer.
             for (int i = 0; i < bufferPock.Length; i++)
             {
                 
@@ -563,8 +563,8 @@ namespace dllWorkPort
                         tempBufferPock = new byte[bufferPock.Length];
                         sizeArrBuf = bufferPock.Length;
                         Array.Copy(bufferPock, 0, tempBufferPock, 0, tempBufferPock.Length);
-                        bufferPock = new byte[sizeArrBuf - pocket.Length];
-                        Array.Copy(tempBufferPock, pocket.Length, bufferPock, 0, tempBufferPock.Length - pocket.Length);
+                        bufferPock = new byte[sizeArrBuf - i - pocket.Length];
+                        Array.Copy(tempBufferPock, i + pocket.Length, bufferPock, 0, tempBufferPock.Length - i - pocket.Length);
                         break;
                     }
                     continue;
