@@ -117,19 +117,6 @@ namespace dllWorkPort.Tests
             throw new Xunit.Sdk.XunitException("Нет события " + prefix);
         }
 
-        /// <summary>
-        /// Прибор пропал: процесс заглушки завершен, имени порта больше нет
-        /// </summary>
-        public void Unplug()
-        {
-            if (!pribor.HasExited)
-            {
-                pribor.Kill();
-                pribor.WaitForExit();
-            }
-            File.Delete(port);
-        }
-
         public void Dispose()
         {
             try
@@ -146,7 +133,9 @@ namespace dllWorkPort.Tests
             }
             else
             {
-                Unplug();
+                pribor.Kill();
+                pribor.WaitForExit();
+                File.Delete(port);
             }
         }
     }
