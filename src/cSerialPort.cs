@@ -54,7 +54,11 @@ namespace ServerPort
             int count;
             try
             {
-                count = port.BytesToRead > 0 ? port.Read(buffer, 0, Math.Min(port.BytesToRead, buffer.Length)) : 0;
+                count = Math.Min(port.BytesToRead, buffer.Length);
+                if (count > 0)
+                {
+                    count = port.Read(buffer, 0, count);
+                }
             }
             catch
             {
