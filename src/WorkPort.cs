@@ -14,7 +14,7 @@ namespace dllWorkPort
         Thread tr;//Поток для регулярного засылания данных
         cSerialPort sPort;//Сам класс для работы с портом
 
-        Queue queue = new Queue();
+        Queue queue = Queue.Synchronized(new Queue());//Очередь пополняет вызывающий, а снимает поток порта
         byte[] resPockets;
         bool isConnect = false;
         bool isNextCommand;
