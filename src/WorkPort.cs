@@ -367,12 +367,17 @@ namespace dllWorkPort
                                 Thread.Sleep(1000);//Задержка ответа на 1000 ms                                                             
                             }
                             // For the "GAuto" type a request goes out only after the previous test
-                            // reply; for other types it is sent each time this branch runs.
+                            // reply; when that reply was lost, a ping goes out instead, and its reply lets
+                            // the request go out again. For other types it is sent each time this branch runs.
                             if (typePribor == "GAuto")
                             {                                
                                 if (isTestPock)//признак что мы ответили на тестовый запрос(ping)
                                 {
                                     ((ObjPockets)queue.Peek()).ExecuteSend(sPort);//Отсылаем запрос из очереди пока может
+                                }
+                                else
+                                {
+                                    CheckConnectPribor();//Ответ потерян: проверка связи, ее ответ разрешит запрос
                                 }
                             }
                             else

@@ -44,6 +44,21 @@ namespace dllWorkPort.Tests
         }
 
         [Fact]
+        public void GAutoAfterLostReplyPingsThenSendsRequestAgain()
+        {
+            using (var st = new Stend("/dev/ttyUSB25", true))
+            {
+                st.wp._typePribor = "GAuto";
+                st.wp.AddPocketRead(1);
+                st.StartRaw();
+                byte[] query = st.pty.ReadPocket(20000);//Ответ на него теряется
+                Assert.Equal(Stend.ping, st.pty.ReadPocket(20000));
+                st.pty.Write(Stend.ping);
+                Assert.Equal(query, st.pty.ReadPocket(20000));
+            }
+        }
+
+        [Fact]
         public void TwoPocketsReadAtOnceBothRaiseGetPocket()
         {
             using (var st = new Stend("/dev/ttyUSB23", true))
