@@ -456,12 +456,9 @@ namespace dllWorkPort
             int resNomm = 0;
             try
             {
-                // The port object is locked while reading and parsing, and the lock is released in
-                // finally even when parsing throws.
-                Boolean lockTaken = false;
-                cSerialPort sPort_monitor = sPort;
-                System.Threading.Monitor.Enter(sPort_monitor, ref lockTaken);
-                try
+                // The port object is locked while reading and parsing, and the lock is released
+                // even when parsing throws.
+                lock (sPort)
                 {
                     byte[] resComm = new byte[200];//Буфер для чтения из порта
                     sPort.Read(ref resComm, ref isConnect, true);//Читаем из порта
@@ -508,11 +505,6 @@ namespace dllWorkPort
                         }
                         counterNCmd++;
                     }
-                }
-                finally
-                {
-                    if (lockTaken)
-                        System.Threading.Monitor.Exit(sPort_monitor);
                 }
             }
             catch (Exception)
