@@ -256,9 +256,9 @@ namespace dllWorkPort
                                             // are zero makes an empty array, and the write to
                                             // index 0 on the next line throws into the catch
                                             // below, which raises DisConnect.
-                                            countByte = int.Parse(resComm[i].ToString()) & mask;
+                                            countByte = resComm[i] & mask;
                                             tempPock = new byte[countByte];
-                                            tempPock[0] = byte.Parse(resComm[i].ToString());
+                                            tempPock[0] = resComm[i];
                                         }
                                         else
                                         {
@@ -543,7 +543,7 @@ namespace dllWorkPort
             for (int i = 0; i < bufferPock.Length; i++)
             {
                 
-                int countByte = int.Parse(bufferPock[i].ToString()) & mask;//Количество байт в пакете
+                int countByte = bufferPock[i] & mask;//Количество байт в пакете
                 byte[] pocket = new byte[countByte];
                 // The test is made against the whole buffer length, not against the bytes left
                 // after offset i. A length that runs past the end throws in Array.Copy, and
@@ -582,7 +582,7 @@ namespace dllWorkPort
         {
             // A bad checksum still permits the next send, and the request stays at the head of the
             // queue, so it is sent again.
-            if ((byte)SettingPribors.Func.calcCheckSumm(resByte) == resByte[resByte.Length - 1])
+            if (SettingPribors.Func.calcCheckSumm(resByte) == resByte[resByte.Length - 1])
             {
                 if (this.GetPocket != null)
                 {
